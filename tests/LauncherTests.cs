@@ -58,9 +58,7 @@ public sealed class LauncherTests : IDisposable
 
     public void Dispose()
     {
-        // The link goes first so that the recursive delete cannot follow it.
-        string runs = Path.Combine(AppRoot, "runs");
-        if (File.Exists(runs)) File.Delete(runs);
+        // A linked "runs" points inside dataHome, so one recursive delete removes everything.
         if (Directory.Exists(dataHome)) Directory.Delete(dataHome, true);
     }
 
