@@ -73,7 +73,7 @@ internal sealed class Launcher : Form
             WriteDiagnostic("starting");
             // Progress<int> is created on the UI thread, so the callback touches the bar there
             // even though Extract runs on the pool.
-            var report = new Progress<int>(f => progress.Value = Math.Min(100, f));
+            var report = new Progress<int>(percent => progress.Value = Math.Min(100, percent));
             child = await Task.Run(() => Extract(report));
             status.Text = "원격지원 프로그램을 여는 중입니다.";
             var info = new ProcessStartInfo(child);
