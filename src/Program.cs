@@ -67,17 +67,17 @@ internal sealed class Launcher : Form
 
     private async Task Launch()
     {
-        string child = null;
+        string application = null;
         try
         {
             WriteDiagnostic("starting");
             // Progress<int> is created on the UI thread, so the callback touches the bar there
             // even though Extract runs on the pool.
             var report = new Progress<int>(percent => progress.Value = Math.Min(100, percent));
-            child = await Task.Run(() => Extract(report));
+            application = await Task.Run(() => Extract(report));
             status.Text = "원격지원 프로그램을 여는 중입니다.";
-            var info = new ProcessStartInfo(child);
-            info.WorkingDirectory = Path.GetDirectoryName(child);
+            var info = new ProcessStartInfo(application);
+            info.WorkingDirectory = Path.GetDirectoryName(application);
             info.UseShellExecute = false;
             using (Process app = Process.Start(info))
             {
